@@ -317,8 +317,8 @@ namespace ChipsetInstaller
             using (FileStream fs = new FileStream(logFilePath, FileMode.Append, FileAccess.Write, FileShare.None))
             {
                 // The ACL is set only when this call created the file, so an existing log keeps
-                // its own ACL.
-                if (!fileExists) // Apply security only if the file was just created
+                // its own ACL. Only Windows has ACLs; elsewhere the file keeps the system's rights.
+                if (!fileExists && Environment.OSVersion.Platform == PlatformID.Win32NT) // Apply security only if the file was just created
                 {
                     FileSecurity fileSecurity = new FileSecurity();
                     string currentUser = WindowsIdentity.GetCurrent().Name;
@@ -373,8 +373,10 @@ namespace ChipsetInstaller
         {
             DirectorySecurity security = CreateInstallerOnlyDirectorySecurity();
             DirectoryInfo dirInfo = Directory.CreateDirectory(path, security); // Apply ACLs at creation
-            // Replaces the ACL of a folder that already existed with other rights.
-            dirInfo.SetAccessControl(security); // Ensure ACL applied even if folder exists
+            // Replaces the ACL of a folder that already existed with other rights. Only Windows
+            // has ACLs to replace.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                dirInfo.SetAccessControl(security); // Ensure ACL applied even if folder exists
         }
 
         /// <summary>
