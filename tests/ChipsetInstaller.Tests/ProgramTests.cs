@@ -120,19 +120,14 @@ namespace ChipsetInstaller.Tests {
 		}
 
 		[Fact]
-		public void SetModeMatchesExactCase()
+		public void SetModeIsCaseSensitive()
 		{
-			var expected = new Dictionary<string, Program.InstallationMode> {
-				{ "ALL", Program.InstallationMode.Uninstall },
-				{ "REPAIR", Program.InstallationMode.Modify },
-				{ "all", Program.InstallationMode.Install },
-				{ "Repair", Program.InstallationMode.Install },
-			};
-			foreach (var pair in expected)
+			// ALL and REPAIR themselves are covered through Main by the remove and repair test.
+			foreach (string remove in new[] { "all", "Repair" })
 			{
-				Program.AppParams = new Dictionary<string, string> { { "REMOVE", pair.Key } };
+				Program.AppParams = new Dictionary<string, string> { { "REMOVE", remove } };
 				LogOf(Program.SetMode);
-				Assert.Equal(pair.Value, Program.Mode);
+				Assert.Equal(Program.InstallationMode.Install, Program.Mode);
 			}
 		}
 
