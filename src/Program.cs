@@ -16,6 +16,7 @@ namespace ChipsetInstaller
     class Program
     {
         internal static List<string> ScriptList { get; set; } = new List<string>();
+        internal static List<string> ScriptOutput { get; set; } = new List<string>();
 
         internal static string TempDir;
         internal static string DriversDir;
@@ -180,12 +181,26 @@ namespace ChipsetInstaller
                 return;
             }
             Log("Uninstall procedure started.", "");
+            // pnputil deletes a package only by its published oemN.inf name. /enum-drivers lists
+            // that name just before the package's original .inf name.
+            ScriptList.Clear();
+            ScriptList.Add("/enum-drivers");
+            ScriptOutput.Clear();
+            RunScript();
             ScriptList.Clear();
 
             foreach (var file in Directory.GetFiles(DriversDir, "*.inf", SearchOption.AllDirectories))
             {
                 Log("Add to uninstall driver: " + file, "");
-                ScriptList.Add($"/delete-driver \"{file}\" /uninstall");
+                string publishedName = null;
+                foreach (var line in ScriptOutput)
+                {
+                    string value = line.Substring(line.IndexOf(':') + 1).Trim();
+                    if (value.StartsWith("oem", StringComparison.OrdinalIgnoreCase) && value.EndsWith(".inf", StringComparison.OrdinalIgnoreCase))
+                        publishedName = value;
+                    else if (publishedName != null && value.Equals(Path.GetFileName(file), StringComparison.OrdinalIgnoreCase))
+                        ScriptList.Add($"/delete-driver \"{publishedName}\" /uninstall");
+                }
             }
             RunScript();
             Log("Uninstall procedure ended.", "");
@@ -272,6 +287,7 @@ namespace ChipsetInstaller
                         process.OutputDataReceived += (sender, e) =>
                         {
                             if (e.Data != null) Log("Output: " + e.Data,"");
+                            if (e.Data != null) ScriptOutput.Add(e.Data);
                         };
                         process.ErrorDataReceived += (sender, e) =>
                         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ChipsetInstaller.Tests {
@@ -56,13 +57,11 @@ namespace ChipsetInstaller.Tests {
 		[Fact]
 		public void UninstallDeletesEachDriverOnlyForExactAll()
 		{
+			RunMain("ONLY_EXTRACT=;UNINSTALL=;REMOVE=");
 			string log = RunMain("ONLY_EXTRACT=;UNINSTALL=ALL;REMOVE=");
-			foreach (string inf in PlaceholderInfs)
-			{
-				string file = Path.Combine(Program.DriversDir, inf);
-				Assert.Contains($"/delete-driver \"{file}\" /uninstall", log);
-				Assert.Contains("Output: Deleted driver package: " + file, log);
-			}
+			// pnputil deletes by published name only, so each deletion is of an oemN.inf.
+			Assert.Equal(PlaceholderInfs.Length, Regex.Matches(log, @"Output: Deleted driver package: oem\d+\.inf").Count);
+			Assert.DoesNotContain("Error:", log);
 
 			log = RunMain("ONLY_EXTRACT=;UNINSTALL=all;REMOVE=");
 			Assert.Contains("Uninstall procedure not started. Wrong value:all", log);
