@@ -17,6 +17,7 @@ namespace ChipsetInstaller
     {
         internal static List<string> ScriptList { get; set; } = new List<string>();
         internal static List<string> ScriptOutput { get; set; } = new List<string>();
+        static readonly object LogLock = new object();
 
         internal static string TempDir;
         internal static string DriversDir;
@@ -313,7 +314,8 @@ namespace ChipsetInstaller
         
         /// <summary>
         /// Opens, appends and closes on every call. alternativeLogFileName replaces the whole path,
-        /// not just the name. FileShare.None makes a concurrent writer fail with IOException.
+        /// not just the name. Calls in this process take turns; FileShare.None makes a writer in
+        /// another process fail with IOException.
         /// </summary>
         internal static void Log(string message, string alternativeLogFileName = "")
         {
@@ -329,7 +331,9 @@ namespace ChipsetInstaller
             // Check whether the log file exists.
             bool fileExists = File.Exists(logFilePath);
 
-            // Create the file if it doesn't exist and apply security if needed.
+            // Create the file if it doesn't exist and apply security if needed. The output and error
+            // handlers of RunScript log from two threads at once, so one call writes at a time.
+            lock (LogLock)
             using (FileStream fs = new FileStream(logFilePath, FileMode.Append, FileAccess.Write, FileShare.None))
             {
                 // The ACL is set only when this call created the file, so an existing log keeps
