@@ -96,10 +96,10 @@ namespace ChipsetInstaller {
 			uint Property, IntPtr PropertyBuffer, int PropertyBufferSize);
 
 		[DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
-		internal static extern bool SetupDiCallClassInstaller(uint InstallFunction, IntPtr DeviceInfoSet, SP_DEVINFO_DATA DeviceInfoData);
+		internal static extern bool SetupDiCallClassInstaller(uint InstallFunction, IntPtr DeviceInfoSet, ref SP_DEVINFO_DATA DeviceInfoData);
 
 		[DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
-		internal static extern bool SetupDiSetClassInstallParams(IntPtr DeviceInfoSet, SP_DEVINFO_DATA DeviceInfoData, SP_PROPCHANGE_PARAMS ClassInstallParams, int ClassInstallParamsSize);
+		internal static extern bool SetupDiSetClassInstallParams(IntPtr DeviceInfoSet, ref SP_DEVINFO_DATA DeviceInfoData, SP_PROPCHANGE_PARAMS ClassInstallParams, int ClassInstallParamsSize);
 
 		[DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
 		internal static extern bool SetupDiChangeState(IntPtr DeviceInfoSet, ref SP_DEVINFO_DATA DeviceInfoData);
@@ -138,7 +138,7 @@ namespace ChipsetInstaller {
 		/// Returns a CONFIGRET code, where 0 is success.
 		/// </summary>
 		[DllImport("CfgMgr32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-		internal static extern uint CM_Get_Parent(ref int parentDevInst, int DevInst, ulong flags);
+		internal static extern uint CM_Get_Parent(ref int parentDevInst, int DevInst, uint flags);
 		#endregion
 	}
 }
