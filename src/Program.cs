@@ -137,9 +137,9 @@ namespace ChipsetInstaller
         /// </summary>
         internal static void SetMode()
         {
-            // 2) Determine the value of REMOVE
+            // Determine the value of REMOVE
             string removeValue = AppParams["REMOVE"];
-            Log($"REMOVE:" + removeValue, "");
+            Log("REMOVE:" + removeValue, "");
             if (removeValue == "ALL")
             {
                 Mode = InstallationMode.Uninstall;
