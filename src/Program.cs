@@ -88,8 +88,7 @@ namespace ChipsetInstaller
             // Strips the quotes that can wrap the whole data string.
             var customAction_data = args[0].TrimStart('"').TrimEnd('"');
             foreach (var arg in args) {
-                string msg = "User data: " + arg;
-                Log(msg, "");
+                Log("User data: " + arg, "");
             }
             if (string.IsNullOrEmpty(customAction_data))
             {
@@ -104,7 +103,7 @@ namespace ChipsetInstaller
 
                 // A later duplicate key overwrites an earlier one, and a part without '=' maps to
                 // an empty string.
-                AppParams[keyValue[0]] = keyValue.Length > 1 ? keyValue[1] : string.Empty; ;
+                AppParams[keyValue[0]] = keyValue.Length > 1 ? keyValue[1] : string.Empty;
             }
             DriversDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Intel", "Chipset", "Drivers");
             // Archives are extracted into this parent, so their entries have to start with
